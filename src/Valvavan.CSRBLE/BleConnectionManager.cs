@@ -21,7 +21,7 @@ using BleConnectionManagerInvokeWrappers;
 
 namespace Valvavan.CsrBLE
 {
-  static class NativeMethods
+  static partial class NativeMethods
   {
     [DllImport("XBT.dll", CallingConvention = CallingConvention.Cdecl)]
     public extern unsafe static void AdapterStart(XBluetoothLEAdapter* adapter, XBluetoothLEScannerBase* listener);
@@ -211,7 +211,10 @@ namespace Valvavan.CsrBLE
 
       ignore = null;
       if (_controllers.TryRemove(address, out ignore))
+      {
+        ((BleConnection)controller.Connection).remove();
         invokeAsyncConnectionRemoved(controller);
+      }
 
       var ret = Task.CompletedTask;
       GC.KeepAlive(this);
@@ -573,6 +576,8 @@ namespace BleConnectionInvokeWrappers
 {
   using System;
   using System.Threading.Tasks;
+  using Valvavan.CsrBLE;
+  using Valvavan.SDK.Communication;
 
   // A helper class to complete GATT requests asynchronously
   class SetTaskResultInvokeWrapper
@@ -604,6 +609,170 @@ namespace BleConnectionInvokeWrappers
     public void Invoke()
     {
       completionSource.TrySetException(exception);
+      GC.KeepAlive(this);
+    }
+  }
+
+  // Raises ConnectionStateChanged
+  class ConnectionStateChangedInvokeWrapper
+  {
+    BleConnection connection;
+    ConnectionState state;
+
+    public ConnectionStateChangedInvokeWrapper(BleConnection _connection, ConnectionState _state) {
+      connection = _connection;
+      state = _state;
+    }
+
+    public void Invoke()
+    {
+      connection.invokeConnectionStateChanged(state);
+      GC.KeepAlive(this);
+    }
+  }
+
+  // Raises PacketReceived
+  class PacketReceivedInvokeWrapper
+  {
+    BleConnection connection;
+    byte[] data;
+
+    public PacketReceivedInvokeWrapper(BleConnection _connection, byte[] _data) {
+      connection = _connection;
+      data = _data;
+    }
+
+    public void Invoke()
+    {
+      connection.invokePacketReceived(data);
+      GC.KeepAlive(this);
+    }
+  }
+}
+
+// Helper classes for the connection manager's callbacks
+namespace BleConnectionManagerInvokeWrappers
+{
+  using System;
+  using System.Threading.Tasks;
+  using Valvavan.CsrBLE;
+  using Valvavan.SDK.Communication;
+  using Valvavan.SDK.Communication.Interfaces;
+
+  // Raises AdvertismentReceived
+  class AdvertismentReceivedInvokeWrapper
+  {
+    BleConnectionManager manager;
+    string name;
+    string disoveredDeviceId;
+    sbyte rssi;
+
+    public AdvertismentReceivedInvokeWrapper(BleConnectionManager _manager, string _name, string _disoveredDeviceId, sbyte _rssi) {
+      manager = _manager;
+      name = _name;
+      disoveredDeviceId = _disoveredDeviceId;
+      rssi = _rssi;
+    }
+
+    public void Invoke()
+    {
+      manager.invokeAdvertismentReceived(name, disoveredDeviceId, rssi);
+      GC.KeepAlive(this);
+    }
+  }
+
+  // Raises DiscoveredDeviceAdded
+  class DiscoveredDeviceAddedInvokeWrapper
+  {
+    BleConnectionManager manager;
+    string name;
+    string disoveredDeviceId;
+    sbyte rssi;
+
+    public DiscoveredDeviceAddedInvokeWrapper(BleConnectionManager _manager, string _name, string _disoveredDeviceId, sbyte _rssi) {
+      manager = _manager;
+      name = _name;
+      disoveredDeviceId = _disoveredDeviceId;
+      rssi = _rssi;
+    }
+
+    public void Invoke()
+    {
+      manager.invokeDiscoveredDeviceAdded(name, disoveredDeviceId, rssi);
+      GC.KeepAlive(this);
+    }
+  }
+
+  // Raises ControllerAdded
+  class ConnectionAddedInvokeWrapper
+  {
+    BleConnectionManager manager;
+    IConnectionController controller;
+
+    public ConnectionAddedInvokeWrapper(BleConnectionManager _manager, IConnectionController _controller) {
+      manager = _manager;
+      controller = _controller;
+    }
+
+    public void Invoke()
+    {
+      manager.invokeConnectionAdded(controller);
+      GC.KeepAlive(this);
+    }
+  }
+
+  // Raises ControllerRemoved
+  class ConnectionRemovedInvokeWrapper
+  {
+    BleConnectionManager manager;
+    IConnectionController controller;
+
+    public ConnectionRemovedInvokeWrapper(BleConnectionManager _manager, IConnectionController _controller) {
+      manager = _manager;
+      controller = _controller;
+    }
+
+    public void Invoke()
+    {
+      manager.invokeConnectionRemoved(controller);
+      GC.KeepAlive(this);
+    }
+  }
+
+  // Completes AddConnection
+  class SetTaskResultInvokeWrapper
+  {
+    TaskCompletionSource<IConnectionController> completionSource;
+    IConnectionController controller;
+
+    public SetTaskResultInvokeWrapper(TaskCompletionSource<IConnectionController> _completionSource, IConnectionController _controller) {
+      completionSource = _completionSource;
+      controller = _controller;
+    }
+
+    public void Invoke()
+    {
+      completionSource.TrySetResult(controller);
+      GC.KeepAlive(this);
+    }
+  }
+
+  // Raises DeviceBondingPasskeyRequested
+  class DeviceBondingPasskeyRequestedInvokeWrapper
+  {
+    BleConnectionManager manager;
+    ConnectionId connectionId;
+    ulong token;
+
+    public DeviceBondingPasskeyRequestedInvokeWrapper(BleConnectionManager _manager, ConnectionId _connectionId, ulong _token) {
+      manager = _manager;
+      connectionId = _connectionId;
+      token = _token;
+    }
+
+    public void Invoke()
+    {
+      manager.invokeDeviceBondingPasskeyRequested(connectionId, token);
       GC.KeepAlive(this);
     }
   }
