@@ -297,7 +297,8 @@ namespace Valvavan.CsrBLE
         }
       }
 
-      NativeMethods.SMPPassKeyEntry((SMPClient*)((byte*)device + 32), passkey);
+      if (device != null)
+        NativeMethods.SMPPassKeyEntry((SMPClient*)((byte*)device + 32), passkey);
       GC.KeepAlive(this);
     }
 
@@ -475,7 +476,7 @@ namespace Valvavan.CsrBLE
         IntPtr pData = new IntPtr(data);
         Marshal.Copy(pData, ret, 0, size);
 
-        PacketReceived?.Invoke(this, new PacketReceivedEventArgs(ret));
+        invokeAsyncPacketReceived(ret);
       }
     }
 
@@ -558,7 +559,7 @@ namespace Valvavan.CsrBLE
 
       if (device != null)
       {
-        NativeMethods.DeviceReconnect(device);
+        NativeMethods.DeviceDisconnect(device, 0);
 
         _characteristicHandle = 0;
         _connectionEstablished = false;

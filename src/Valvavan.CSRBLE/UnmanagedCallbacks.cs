@@ -158,7 +158,7 @@ namespace Valvavan.CsrBLE
       NativeMethods.DeviceReadCharacteristic(_device, _characteristicHandle);
 
       _pduSize = (ushort)(NativeMethods.DeviceGetMtu(_device) - 3);
-      PduSizeChanged?.Invoke(this, new PduSizeChangedEventArgs(_pduSize));
+      Task.Run(() => PduSizeChanged?.Invoke(this, new PduSizeChangedEventArgs(_pduSize)));
       GC.KeepAlive(this);
     }
 

@@ -14,7 +14,6 @@ namespace XBTLib
   // Opaque: SMPClient at +32
   public struct XBluetoothLEDevice { }
 
-  // Entry points the stack calls back; the device ones get the device's listener
   public unsafe struct XBluetoothLEScannerBase
   {
     public delegate* unmanaged<XBluetoothLEScannerBase*, byte, void> controllerStateChanged;

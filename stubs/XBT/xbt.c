@@ -143,7 +143,7 @@ void DeviceConnect(XBluetoothLEDevice* device) {
 
 void SMPPassKeyEntry(SMPClient* smp, uint32_t key) {
   XBluetoothLEDevice* device = (XBluetoothLEDevice*)((uint8_t*)smp - offsetof(XBluetoothLEDevice, smp));
-  if (!device || !smp->passkeyPending)
+  if (!smp->passkeyPending)
     return;
   XBluetoothLEAdapter* adapter = device->adapter;
   Peripheral* p = findPeripheral(device->address);
@@ -164,7 +164,7 @@ void DeviceDisconnect(XBluetoothLEDevice* device, int32_t option) {
     setState(device, Disconnected);
 }
 
-void DeviceReconnect(XBluetoothLEDevice* device) { DeviceDisconnect(device, 0); }
+void DeviceReconnect(XBluetoothLEDevice* device) { DeviceDisconnect(device, 0); DeviceConnect(device); }
 
 void DeviceRemove(XBluetoothLEDevice* device) { free(device); }
 

@@ -112,6 +112,7 @@ namespace Valvavan.CSRBLE.Tests
       Assert.False(connection.IsConnected);
 
       _passkey = 246810;
+      _manager.SetDeviceBondingPasskey(0, _passkey);
       await connection.Connect();
       waitUntil(() => connection.IsConnected && count(Passkey) == 2);
       await connection.Disconnect();
@@ -126,7 +127,7 @@ namespace Valvavan.CSRBLE.Tests
       var connection = await connect();
       Assert.True(connection.IsBoot());
       Assert.Equal(20, connection.PduSize);
-      Assert.Equal(1, count("pdu 20"));
+      waitUntil(() => count("pdu 20") == 1);
       Assert.Equal("0A:0B:0C:0D:0E:0F", connection.DeviceMac);
     }
 
@@ -136,7 +137,9 @@ namespace Valvavan.CSRBLE.Tests
       var connection = await connect();
       byte[] received = null;
       connection.PacketReceived += (sender, e) => received = e.Data;
+      connection.PacketReceived += (sender, e) => throw new InvalidOperationException();
       await connection.Send(new byte[] { 1, 2, 3 });
+      waitUntil(() => received != null);
       Assert.Equal(new byte[] { 1, 2, 3 }, received);
 
       await connection.Disconnect();
