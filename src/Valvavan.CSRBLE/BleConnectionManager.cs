@@ -209,7 +209,6 @@ namespace Valvavan.CsrBLE
 
       address = ((BleConnection)controller.Connection).getAddress();
 
-      ignore = null;
       if (_controllers.TryRemove(address, out ignore))
       {
         ((BleConnection)controller.Connection).remove();
@@ -225,7 +224,7 @@ namespace Valvavan.CsrBLE
     {
       ulong address = 0;
 
-      if (!ulong.TryParse(connectionId.Id, System.Globalization.NumberStyles.HexNumber, null, out address))
+      if (!ulong.TryParse(connectionId.Id, NumberStyles.HexNumber, null, out address))
         throw new ArgumentException("invalid deviceId");
 
       GC.KeepAlive(this);
@@ -248,7 +247,7 @@ namespace Valvavan.CsrBLE
     {
       BleConnectionManagerUnmanagedCallbacks* callbacks = _unmanagedCallbacks;
 
-      NativeMethods.AdapterStart(_adapter, callbacks != null ? (XBluetoothLEScannerBase*)((byte*)callbacks + 8) : null);
+      NativeMethods.AdapterStart(_adapter, callbacks != null ? &callbacks->scanner : null);
 
       var ret = Task.CompletedTask;
       GC.KeepAlive(this);
@@ -259,7 +258,7 @@ namespace Valvavan.CsrBLE
     {
       BleConnectionManagerUnmanagedCallbacks* callbacks = _unmanagedCallbacks;
 
-      NativeMethods.AdapterStop(_adapter, callbacks != null ? (XBluetoothLEScannerBase*)((byte*)callbacks + 8) : null);
+      NativeMethods.AdapterStop(_adapter, callbacks != null ? &callbacks->scanner : null);
       lock (_scanResultRecords)
         _scanResultRecords.Clear();
 
@@ -291,7 +290,7 @@ namespace Valvavan.CsrBLE
           var desc = _passkeyEntryAwaiters[i];
           if (desc.token == token)
           {
-            device = _passkeyEntryAwaiters[i].device;
+            device = desc.device;
             _passkeyEntryAwaiters.RemoveAt(i);
           }
         }
@@ -473,8 +472,7 @@ namespace Valvavan.CsrBLE
       {
         var ret = new byte[size];
 
-        IntPtr pData = new IntPtr(data);
-        Marshal.Copy(pData, ret, 0, size);
+        Marshal.Copy((IntPtr)data, ret, 0, size);
 
         invokeAsyncPacketReceived(ret);
       }
@@ -485,8 +483,7 @@ namespace Valvavan.CsrBLE
     /// </summary>
     internal unsafe void onCharacteristicValueWritten(bool success, void* context)
     {
-      IntPtr pTaskHandle = new IntPtr(context);
-      GCHandle gcHandle = GCHandle.FromIntPtr(pTaskHandle);
+      GCHandle gcHandle = GCHandle.FromIntPtr((IntPtr)context);
       TaskCompletionSource<object> tcs = (TaskCompletionSource<object>)gcHandle.Target;
 
       gcHandle.Free();
