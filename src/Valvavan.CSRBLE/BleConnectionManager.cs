@@ -77,18 +77,18 @@ namespace Valvavan.CsrBLE
     /// <summary>
     /// Invokes callback on Task, unless specified otherwise in unsafe constructor
     /// </summary>
-    private void invokeAsyncAdvertismentReceived(string name, string disoveredDeviceId, sbyte rssi)
+    private void invokeAsyncAdvertismentReceived(string name, string discoveredDeviceId, sbyte rssi)
     {
-      Task.Run(new AdvertismentReceivedInvokeWrapper(this, name, disoveredDeviceId, rssi).Invoke);
+      Task.Run(new AdvertismentReceivedInvokeWrapper(this, name, discoveredDeviceId, rssi).Invoke);
       GC.KeepAlive(this);
     }
 
     /// <summary>
     /// Invokes callback on Task, unless specified otherwise in unsafe constructor
     /// </summary>
-    private void invokeAsyncDiscoveredDeviceAdded(string name, string disoveredDeviceId, sbyte rssi)
+    private void invokeAsyncDiscoveredDeviceAdded(string name, string discoveredDeviceId, sbyte rssi)
     {
-      Task.Run(new DiscoveredDeviceAddedInvokeWrapper(this, name, disoveredDeviceId, rssi).Invoke);
+      Task.Run(new DiscoveredDeviceAddedInvokeWrapper(this, name, discoveredDeviceId, rssi).Invoke);
       GC.KeepAlive(this);
     }
 
@@ -132,17 +132,17 @@ namespace Valvavan.CsrBLE
     /// <summary>
     /// Internal reference for the callback
     /// </summary>
-    internal void invokeAdvertismentReceived(string name, string disoveredDeviceId, sbyte rssi)
+    internal void invokeAdvertismentReceived(string name, string discoveredDeviceId, sbyte rssi)
     {
-      AdvertismentReceived?.Invoke(this, new AdvertismentReceivedEventArgs(name, disoveredDeviceId, rssi));
+      AdvertismentReceived?.Invoke(this, new AdvertismentReceivedEventArgs(name, discoveredDeviceId, rssi));
     }
 
     /// <summary>
     /// Internal reference for the callback
     /// </summary>
-    internal void invokeDiscoveredDeviceAdded(string name, string disoveredDeviceId, sbyte rssi)
+    internal void invokeDiscoveredDeviceAdded(string name, string discoveredDeviceId, sbyte rssi)
     {
-      DiscoveredDeviceAdded?.Invoke(this, new DiscoveredDeviceAddedEventArgs(name, disoveredDeviceId, rssi));
+      DiscoveredDeviceAdded?.Invoke(this, new DiscoveredDeviceAddedEventArgs(name, discoveredDeviceId, rssi));
     }
 
     /// <summary>
@@ -319,7 +319,7 @@ namespace Valvavan.CsrBLE
     private struct ScanResultRecord
     {
       public ulong address;
-      public bool scanResponseRecevied;
+      public bool scanResponseReceived;
       public bool alreadyReturned;
     }
 
@@ -662,19 +662,19 @@ namespace BleConnectionManagerInvokeWrappers
   {
     BleConnectionManager manager;
     string name;
-    string disoveredDeviceId;
+    string discoveredDeviceId;
     sbyte rssi;
 
-    public AdvertismentReceivedInvokeWrapper(BleConnectionManager _manager, string _name, string _disoveredDeviceId, sbyte _rssi) {
+    public AdvertismentReceivedInvokeWrapper(BleConnectionManager _manager, string _name, string _discoveredDeviceId, sbyte _rssi) {
       manager = _manager;
       name = _name;
-      disoveredDeviceId = _disoveredDeviceId;
+      discoveredDeviceId = _discoveredDeviceId;
       rssi = _rssi;
     }
 
     public void Invoke()
     {
-      manager.invokeAdvertismentReceived(name, disoveredDeviceId, rssi);
+      manager.invokeAdvertismentReceived(name, discoveredDeviceId, rssi);
       GC.KeepAlive(this);
     }
   }
@@ -684,19 +684,19 @@ namespace BleConnectionManagerInvokeWrappers
   {
     BleConnectionManager manager;
     string name;
-    string disoveredDeviceId;
+    string discoveredDeviceId;
     sbyte rssi;
 
-    public DiscoveredDeviceAddedInvokeWrapper(BleConnectionManager _manager, string _name, string _disoveredDeviceId, sbyte _rssi) {
+    public DiscoveredDeviceAddedInvokeWrapper(BleConnectionManager _manager, string _name, string _discoveredDeviceId, sbyte _rssi) {
       manager = _manager;
       name = _name;
-      disoveredDeviceId = _disoveredDeviceId;
+      discoveredDeviceId = _discoveredDeviceId;
       rssi = _rssi;
     }
 
     public void Invoke()
     {
-      manager.invokeDiscoveredDeviceAdded(name, disoveredDeviceId, rssi);
+      manager.invokeDiscoveredDeviceAdded(name, discoveredDeviceId, rssi);
       GC.KeepAlive(this);
     }
   }

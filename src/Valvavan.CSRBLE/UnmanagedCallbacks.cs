@@ -86,7 +86,7 @@ namespace Valvavan.CsrBLE
     // Callback from unsafe code on advertisement or scan response received
     internal void onAdvertisementReceived(ulong address, string name, sbyte rssi, bool scanResponse)
     {
-      var disoveredDeviceId = address.ToString("X12");
+      var discoveredDeviceId = address.ToString("X12");
       var added = false;
 
       lock (_scanResultRecords)
@@ -95,8 +95,8 @@ namespace Valvavan.CsrBLE
         var record = i >= 0 ? _scanResultRecords[i] : new ScanResultRecord { address = address };
 
         // A device is added once, after its scan response
-        record.scanResponseRecevied |= scanResponse;
-        added = record.scanResponseRecevied && !record.alreadyReturned;
+        record.scanResponseReceived |= scanResponse;
+        added = record.scanResponseReceived && !record.alreadyReturned;
         record.alreadyReturned |= added;
         if (i >= 0)
           _scanResultRecords[i] = record;
@@ -104,9 +104,9 @@ namespace Valvavan.CsrBLE
           _scanResultRecords.Add(record);
       }
 
-      invokeAsyncAdvertismentReceived(name, disoveredDeviceId, rssi);
+      invokeAsyncAdvertismentReceived(name, discoveredDeviceId, rssi);
       if (added)
-        invokeAsyncDiscoveredDeviceAdded(name, disoveredDeviceId, rssi);
+        invokeAsyncDiscoveredDeviceAdded(name, discoveredDeviceId, rssi);
       GC.KeepAlive(this);
     }
 
