@@ -444,8 +444,8 @@ namespace Valvavan.CsrBLE
 
         case XBluetoothConnectionState.Connected:
           if (_connectionEstablished.TryTransitionFalseToTrue())
-              startGATTInitialization();
-            break;
+            startGATTInitialization();
+          break;
 
         case XBluetoothConnectionState.Connecting:
         case XBluetoothConnectionState.Disconnecting:
@@ -498,9 +498,9 @@ namespace Valvavan.CsrBLE
     /// <summary>
     /// Callback from unsafe code on characteristic value read
     /// </summary>
-    internal unsafe void onCharacteristicValueRead(bool success, void* context)
+    internal unsafe void onCharacteristicValueRead(bool success, void* value)
     {
-      if (((byte*)context)[1] == 1)
+      if (((byte*)value)[1] == 1)
         _isBoot = true;
     }
 
